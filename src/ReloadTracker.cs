@@ -118,6 +118,30 @@ internal static partial class ReloadTracker
         };
     }
 
+    // 换弹确认（TryTriggerReloadAnimationSequence 后缀）
+
+    public static void OnReloadTriggered(ItemEquippable item, bool started)
+    {
+        var t = _current;
+        if (t is null || t.Ptr != item.Pointer) return;
+
+        // 游戏没有开始换弹（弹匣满、没备弹等）：丢掉这次记录。
+        if (!started)
+        {
+            _current = null;
+            return;
+        }
+
+        if (!Plugin.Debug.Value) return;
+        Plugin.L.LogInfo(TAG + "换弹：" + t.Name
+                         + "  弹匣=" + t.ClipAtStart + "/" + t.BaseMax
+                         + "  备弹=" + t.ReserveAtStart
+                         + "  " + (t.Tactical ? "战术换弹" : "空仓换弹")
+                         + "  部件=" + t.PartName
+                         + "  加速来源=" + (t.Tactical ? t.SpeedSource : "无(空仓)")
+                         + "  序列=" + (t.SequenceSeen ? t.SequenceInfo : "未见"));
+    }
+
     /// <summary>
     ///  调试用部件名：front 有换弹序列时取 front，否则取 stock。
     /// </summary>
@@ -182,6 +206,51 @@ internal static partial class ReloadTracker
         // be the same managed object.
         return candidate is not null
             && candidate.Pointer == sequence.Pointer;
+    }
+
+    // 换弹时长（BulletWeapon.ReloadTime 后缀）
+
+    /// <summary>
+    ///  正在跟踪的战术换弹自己的武器按倍率缩短；其余武器、空仓换弹、插件停用时原样返回。
+    /// </summary>
+    public static float ScaleReloadTime(IntPtr weaponPointer, float vanillaTime)
+    {
+        var t = _current;
+        if (Plugin.Dead || t is null || !t.Tactical || t.Ptr != weaponPointer) return vanillaTime;
+
+        AddSpeedSource(t, "ReloadTime");
+        return ReloadRules.ScaleReloadTime(vanillaTime, Plugin.TimeMult);
+    }
+
+    // 换弹动画（DoItemAnimationSequence 前缀）
+
+    /// <summary>
+    ///  战术换弹播放自己的换弹序列时，动画按缩短后的时长加速。
+    /// </summary>
+    public static void OnSequenceStarting(ItemEquippable item,
+                                          Il2CppSystem.Collections.Generic.List<WeaponAnimSequenceItem> sequence,
+                                          ref float timeScale)
+    {
+        var t = _current;
+        if (t is null || !t.Tactical || t.Ptr != item.Pointer) return;
+        if (!IsReloadSequence(item, sequence)) return;
+
+        t.SequenceSeen = true;
+        float before = timeScale;
+        // 已经是加速后的速度（约 1/倍率）就不再叠加。
+        if (!Near(before, 1f / Plugin.TimeMult))
+        {
+            timeScale = before / Plugin.TimeMult;
+        }
+        t.SequenceInfo = t.PartName + " timeScale " + before.ToString("0.###")
+                         + " -> " + timeScale.ToString("0.###");
+        AddSpeedSource(t, "序列");
+    }
+
+    private static void AddSpeedSource(TrackedReload t, string source)
+    {
+        if (t.SpeedSource.Contains(source)) return;
+        t.SpeedSource = t.SpeedSource.Length == 0 ? source : t.SpeedSource + "+" + source;
     }
 
     // ClipIsFull
