@@ -114,7 +114,12 @@ public class JobTests : GameTest
         Rifle.m_clip = 12;
         Assert.True(Rifle.TryTriggerReloadAnimationSequence());
         Assert.Equal(1.8f, Rifle.ReloadTime, 3);
-        Me.Inventory.WieldedItem = Host.Weapon<BulletWeapon>(Me, "Pistol", 12, 12);
+        // 跟踪中的换弹只改它自己的武器和它自己的换弹序列。
+        var pistol = Host.Weapon<BulletWeapon>(Me, "Pistol", 12, 12);
+        Assert.Equal(2f, pistol.ReloadTime);
+        Rifle.DoItemAnimationSequence(new Il2CppSystem.Collections.Generic.List<WeaponAnimSequenceItem>(), 1f);
+        Assert.Equal(1f, Rifle.SequenceTimeScale);
+        Me.Inventory.WieldedItem = pistol;
         Time.Step(Host.Frame);
         Assert.Equal(2f, Rifle.ReloadTime);
 

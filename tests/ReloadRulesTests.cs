@@ -26,7 +26,7 @@ public class ReloadRulesTests
         Assert.True(ReloadRules.ClipIsFull(false, true, false, 30, 30, true));
         Assert.True(ReloadRules.ClipIsFull(true, false, false, 30, 30, true));
         Assert.True(ReloadRules.ClipIsFull(true, true, true, 30, 30, true));
-        Assert.True(ReloadRules.ClipIsFull(true, true, false, 5, 0, true));
+        Assert.False(ReloadRules.ClipIsFull(true, true, false, 5, 0, false));
     }
 
     [Fact]
