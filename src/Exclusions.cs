@@ -1,5 +1,4 @@
 using System;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace TacticalReload;
 

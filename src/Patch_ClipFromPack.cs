@@ -1,8 +1,6 @@
 using System;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Player;
-using Il2CppInterop.Runtime.Injection;
 
 namespace TacticalReload;
 

@@ -1,9 +1,6 @@
 using System;
 using Gear;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
-using Player;
-using Il2CppInterop.Runtime.Injection;
 
 namespace TacticalReload;
 

@@ -1,7 +1,6 @@
 using System;
 using Gear;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace TacticalReload;
 

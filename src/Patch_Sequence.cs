@@ -1,7 +1,6 @@
 using System;
 using GameData;
 using HarmonyLib;
-using Il2CppInterop.Runtime.Injection;
 
 namespace TacticalReload;
 

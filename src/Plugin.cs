@@ -4,10 +4,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
-using Player;
-using Il2CppInterop.Runtime.Injection;
-using GameData;
-using UnityEngine;
 
 namespace TacticalReload;
 

@@ -1,10 +1,7 @@
 using System;
 using Gear;
 using GameData;
-using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
 using Player;
-using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 
 namespace TacticalReload;
