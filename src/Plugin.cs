@@ -9,7 +9,7 @@ namespace TacticalReload;
 
 [BepInPlugin(GUID, "TacticalReload", VERSION)]
 [BepInDependency("Dinorush.ExtraWeaponCustomization", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("RealisticReloadV2.GUID", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(RealisticReloadGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BasePlugin
 {
     public const string GUID = "TacticalReload";
@@ -17,7 +17,7 @@ public class Plugin : BasePlugin
     public const string TAG = "[TacticalReload] ";
 
     /// <summary>
-    /// This must match the soft dependency string above. It is looked up once at load.
+    /// The soft dependency above names it too. It is looked up once at load.
     /// </summary>
     public const string RealisticReloadGuid = "RealisticReloadV2.GUID";
     internal static bool RealisticReloadLoaded;
@@ -74,13 +74,13 @@ public class Plugin : BasePlugin
         // 换弹结束检测放在 ReloadWatcher 的 Update 里。
         AddComponent<ReloadWatcher>();
 
-        L.LogInfo("[TacticalReload] v1.0.0 已载入。"
+        L.LogInfo(TAG + "v" + VERSION + " 已载入。"
                   + "战术换弹耗时 x" + TimeMult.ToString("0.##")
                   + "，+1 开（那一发从备弹扣，弹匣满也能再补一发），"
                   + "排除：霰弹枪、左轮、炮台。");
         if (RealisticReloadLoaded)
         {
-            L.LogInfo("[TacticalReload] 检测到 RealisticReload。战斗中它丢弃弹匣时，"
+            L.LogInfo(TAG + "检测到 RealisticReload。战斗中它丢弃弹匣时，"
                       + "加速照常生效，膛内那一发照常保留（不扣备弹）。");
         }
     }
@@ -98,7 +98,7 @@ public class Plugin : BasePlugin
         }
         catch (Exception e)
         {
-            L.LogWarning("[TacticalReload] 查询插件 " + guid + " 是否加载时出错"
+            L.LogWarning(TAG + "查询插件 " + guid + " 是否加载时出错"
                          + "（按未加载处理）：" + e.Message);
             return false;
         }
@@ -127,7 +127,7 @@ public class Plugin : BasePlugin
         PlusOneAvailable &= Apply(harmony, typeof(Patch_ClipRel));
         if (!PlusOneAvailable)
         {
-            L.LogWarning("[TacticalReload] +1 相关的补丁没有全部挂上，本次运行关闭 +1，只保留变速。");
+            L.LogWarning(TAG + "+1 相关的补丁没有全部挂上，本次运行关闭 +1，只保留变速。");
         }
 
         // The sequence patch is optional. Its result changes neither the return value nor
@@ -148,7 +148,7 @@ public class Plugin : BasePlugin
         }
         catch (Exception e)
         {
-            L.LogError("[TacticalReload] 补丁 " + patchClass.Name + " 挂载失败：" + e.Message);
+            L.LogError(TAG + "补丁 " + patchClass.Name + " 挂载失败：" + e.Message);
             return false;
         }
     }
@@ -165,7 +165,7 @@ public class Plugin : BasePlugin
             if (!Dead)
             {
                 Dead = true;
-                L.LogError("[TacticalReload] 钩子反复出错（已达 " + _hookErrors
+                L.LogError(TAG + "钩子反复出错（已达 " + _hookErrors
                            + " 次），自动停用。最后一次：" + where + " " + e);
             }
             return;
@@ -190,7 +190,7 @@ public class Plugin : BasePlugin
         }
         catch (Exception e)
         {
-            L.LogError("[TacticalReload] 卸载补丁失败：" + e.Message);
+            L.LogError(TAG + "卸载补丁失败：" + e.Message);
         }
     }
 }
