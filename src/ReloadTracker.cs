@@ -11,7 +11,7 @@ namespace TacticalReload;
 /// </summary>
 internal sealed class TrackedReload
 {
-    public Gear.BulletWeapon Weapon;
+    public BulletWeapon Weapon;
     public IntPtr Ptr;
     public string Name = "";
     public int ClipAtStart;
@@ -77,21 +77,19 @@ internal static partial class ReloadTracker
         if (weapon == null) return;
 
         // 只处理本地玩家的武器。
-        Player.PlayerAgent owner = weapon.Owner;
+        PlayerAgent owner = weapon.Owner;
         // Remote players' weapons are never tracked.
         if (owner == null || !owner.IsLocallyOwned) return;
 
         // 已在换弹中就不是新的换弹请求。
         if (item.IsReloading) return;
 
-        IntPtr ptr = weapon.Pointer;
         // The previous reload is dropped before the exclusion check, so an excluded weapon leaves
         // nothing tracked.
         _current = null;
 
         string name = weapon.PublicName;
-        string reason;
-        if (Exclusions.IsExcluded(weapon, name, out reason))
+        if (Exclusions.IsExcluded(weapon, name, out string reason))
         {
             if (Plugin.Debug.Value)
                 Plugin.L.LogInfo(TAG + "不处理（" + reason + "）：" + name);
@@ -104,7 +102,7 @@ internal static partial class ReloadTracker
         _current = new TrackedReload
         {
             Weapon = weapon,
-            Ptr = ptr,
+            Ptr = weapon.Pointer,
             Name = name,
             ClipAtStart = clipAtStart,
             BaseMax = item.GetMaxClip(),
@@ -142,7 +140,7 @@ internal static partial class ReloadTracker
     /// <summary>
     ///  调试用部件名：front 有换弹序列时取 front，否则取 stock。
     /// </summary>
-    private static string GetPartName(Gear.BulletWeapon weapon)
+    private static string GetPartName(BulletWeapon weapon)
     {
         try
         {
@@ -255,11 +253,11 @@ internal static partial class ReloadTracker
     /// <summary>
     ///  +1 后的“满”：弹匣容量再加膛内一发才算满。
     /// </summary>
-    public static bool IsClipFull(Gear.BulletWeapon weapon, bool vanillaFull)
+    public static bool IsClipFull(BulletWeapon weapon, bool vanillaFull)
     {
         if (!Plugin.PlusOneActive) return vanillaFull;
 
-        Player.PlayerAgent owner = weapon.Owner;
+        PlayerAgent owner = weapon.Owner;
         if (owner == null || !owner.IsLocallyOwned) return vanillaFull;
 
         int cap = weapon.ClipSize;
@@ -292,7 +290,7 @@ internal static partial class ReloadTracker
         // call.
         int depth = _refillDepth;
         bool localStorage = IsLocalStorage(storage);
-        Gear.BulletWeapon weapon = localStorage ? FindWieldedBulletWeapon() : null;
+        BulletWeapon weapon = localStorage ? FindWieldedBulletWeapon() : null;
         // 找不到武器或弹种不符时给 int.MinValue，不会与 currentClip 相等。
         int weaponClip = (weapon != null
                           && weapon.AmmoType == ammoType)
@@ -302,10 +300,9 @@ internal static partial class ReloadTracker
         bool excluded = weapon != null && currentClip > 0 && currentClip == weaponClip
                         && IsExcluded(weapon);
 
-        int argument;
         bool apply = ReloadRules.PlanRefill(enabled, depth > 1, localStorage,
                                                        excluded, currentClip, weaponClip,
-                                                       out argument);
+                                                       out int argument);
         // Nested calls return before touching the log fields, so the outer call's values survive
         // for its postfix.
         if (depth > 1) return false;
@@ -384,7 +381,7 @@ internal static partial class ReloadTracker
 
     // 本地玩家当前手持的枪。
 
-    private static Gear.BulletWeapon FindWieldedBulletWeapon()
+    private static BulletWeapon FindWieldedBulletWeapon()
     {
         PlayerAgent agent = PlayerManager.GetLocalPlayerAgent();
         if (agent == null) return null;
@@ -393,18 +390,17 @@ internal static partial class ReloadTracker
         if (inv == null) return null;
 
         var item = inv.WieldedItem;
-        if (item is null || item == null) return null;
+        if (item == null) return null;
 
-        var weapon = item.TryCast<Gear.BulletWeapon>();
-        return (weapon != null && weapon != null) ? weapon : null;
+        var weapon = item.TryCast<BulletWeapon>();
+        return weapon != null ? weapon : null;
     }
 
     // 排除判定
 
-    private static bool IsExcluded(Gear.BulletWeapon weapon)
+    private static bool IsExcluded(BulletWeapon weapon)
     {
-        string unused;
-        return Exclusions.IsExcluded(weapon, weapon.PublicName, out unused);
+        return Exclusions.IsExcluded(weapon, weapon.PublicName, out _);
     }
 
     // 换弹结束（Tick）
