@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TacticalReload.Tests;
 
-public class JobTests : GameTest
+public class PluginTests : GameTest
 {
     [Fact]
     public void Load_LogsItsLine_AndAClipAtCapacityIsNotFull()
