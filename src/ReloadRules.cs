@@ -34,7 +34,7 @@ public static class ReloadRules
         bool skip = !active || !localOwner || excluded || cap < 1;
         // cap < 1 keeps the vanilla answer. Example: with cap 30, a clip of 30 is not full and a
         // clip of 31 is.
-        return (skip ? vanillaFull : IsFull(clip, cap));
+        return skip ? vanillaFull : IsFull(clip, cap);
     }
 
     /// <summary>
